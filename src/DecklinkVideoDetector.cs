@@ -27,6 +27,12 @@ namespace SymeBex.Decklink
 
         private readonly List<IDeckLink> deviceList = new();
 
+        /// <summary>
+        /// Held for a whole poll, so a poll that outlasts the interval delays the next one instead
+        /// of running beside it.
+        /// </summary>
+        private readonly object detectLock = new();
+
         private DecklinkVideoDetector()
         {
             // Polls every 500 ms, which is twice a second.
@@ -54,25 +60,34 @@ namespace SymeBex.Decklink
 
         public static DecklinkVideoDetector Instance => InstanceField.Value;
 
+        /// <summary>
+        /// Polls change this list under lock (Inputs); a caller that reads it takes the same lock.
+        /// </summary>
         public List<DecklinkDevice> Inputs { get; } = new();
 
         public bool DeviceHasVideo(string deviceName)
         {
             // A device appears in Inputs only while it has a signal, so being listed means having
             // video.
-            return Inputs.Any(d => d.Name == deviceName);
+            lock (Inputs)
+            {
+                return Inputs.Any(d => d.Name == deviceName);
+            }
         }
 
         public string GetFormat(string deviceName)
         {
             // Returns an empty string both for an unknown name and for a known card without
             // signal.
-            if (!DeviceHasVideo(deviceName))
+            lock (Inputs)
             {
-                return string.Empty;
-            }
+                if (!DeviceHasVideo(deviceName))
+                {
+                    return string.Empty;
+                }
 
-            return Inputs.First(i => i.Name == deviceName).VideoMode;
+                return Inputs.First(i => i.Name == deviceName).VideoMode;
+            }
         }
 
         public void StartDetection()
@@ -87,7 +102,10 @@ namespace SymeBex.Decklink
 
         private void DetectTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            DetectVideo();
+            lock (detectLock)
+            {
+                DetectVideo();
+            }
         }
 
         /// <summary>
@@ -111,7 +129,10 @@ namespace SymeBex.Decklink
                     if (setInput == null)
                     {
                         DecklinkDevice newDecklink = new(deviceName, format, true);
-                        Inputs.Add(newDecklink);
+                        lock (Inputs)
+                        {
+                            Inputs.Add(newDecklink);
+                        }
 
                         VideoDetected?.Invoke(this, newDecklink);
 
@@ -137,7 +158,10 @@ namespace SymeBex.Decklink
                 {
                     // Removed before VideoLost fires, so handlers already see the card as having
                     // no video.
-                    Inputs.Remove(lostDecklink);
+                    lock (Inputs)
+                    {
+                        Inputs.Remove(lostDecklink);
+                    }
 
                     VideoLost?.Invoke(this, lostDecklink);
                 }

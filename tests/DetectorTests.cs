@@ -20,6 +20,7 @@ namespace SymeBex.Decklink.Tests
         private static readonly TimeSpan Quiet = TimeSpan.FromSeconds(1.5);
 
         // The detector lists the cards once, on first touch, so every card is installed first.
+        private static readonly DeckLinkCard Unmapped = Install("DeckLink Unmapped");
         private static readonly DeckLinkCard Found = Install("DeckLink Found");
         private static readonly DeckLinkCard Dark = Install("DeckLink Dark");
         private static readonly DeckLinkCard Changing = Install("DeckLink Changing");
@@ -32,6 +33,9 @@ namespace SymeBex.Decklink.Tests
         [Fact]
         public void CardThatGetsSignalIsListedAndRaisesVideoDetected()
         {
+            // A mode outside the format table gives empty text and doesn't stop the poll of the
+            // cards after it.
+            Lock(Unmapped, (_BMDDisplayMode)999);
             var events = Watch(Found);
             Lock(Found, _BMDDisplayMode.bmdModeHD1080i50);
 
@@ -41,6 +45,8 @@ namespace SymeBex.Decklink.Tests
             Assert.Equal("1920x1080@25.00iT", device.VideoMode);
             Assert.Contains(device, Detector.Inputs);
             Assert.DoesNotContain(Detector.Inputs, d => d.Name == "DeckLink Dark");
+            Assert.True(Detector.DeviceHasVideo("DeckLink Unmapped"));
+            Assert.Equal(string.Empty, Detector.GetFormat("DeckLink Unmapped"));
         }
 
         [Fact]
@@ -64,10 +70,23 @@ namespace SymeBex.Decklink.Tests
         public void CardThatLosesSignalIsRemovedBeforeVideoLost()
         {
             var events = Watch(Losing);
+
+            // A VideoDetected handler that outlasts several polls, while the signal goes away:
+            // the next poll waits for it, so VideoLost comes after it.
+            EventHandler<DecklinkDevice> slow = (_, device) =>
+            {
+                if (device.Name == "DeckLink Losing")
+                {
+                    Losing.SignalLocked = false;
+                    Thread.Sleep(Quiet);
+                    events.Add(("handled", device, true));
+                }
+            };
+            Detector.VideoDetected += slow;
             Lock(Losing, _BMDDisplayMode.bmdModeHD720p50);
             Assert.Equal("detected", Next(events).Kind);
-
-            Losing.SignalLocked = false;
+            Assert.Equal("handled", Next(events).Kind);
+            Detector.VideoDetected -= slow;
 
             var (kind, device, hasVideo) = Next(events);
             Assert.Equal("lost", kind);

@@ -34,9 +34,9 @@ namespace SymeBex.Decklink.Extensions
             { _BMDDisplayMode.bmdModeHD720p60, "1280x720@60.00p" }, // HD720p60
             { _BMDDisplayMode.bmdMode2k2398, "2048x1556@23.98p" },
             { _BMDDisplayMode.bmdMode2k24, "2048x1556@24.00p" },
-            { _BMDDisplayMode.bmdMode2kDCI2398, "2048x1556@23.98p" },
-            { _BMDDisplayMode.bmdMode2kDCI24, "2048x1556@24.00p" },
-            { _BMDDisplayMode.bmdMode2kDCI25, "2048x1556@25.00p" },
+            { _BMDDisplayMode.bmdMode2kDCI2398, "2048x1080@23.98p" },
+            { _BMDDisplayMode.bmdMode2kDCI24, "2048x1080@24.00p" },
+            { _BMDDisplayMode.bmdMode2kDCI25, "2048x1080@25.00p" },
             { _BMDDisplayMode.bmdMode4K2160p2398, "3840x2160@23.98p" }, // 4K2160p2398
             { _BMDDisplayMode.bmdMode4K2160p24, "3840x2160@24.00p" }, // 4K2160p24
             { _BMDDisplayMode.bmdMode4K2160p25, "3840x2160@25.00p" }, // 4K2160p25
@@ -91,9 +91,8 @@ namespace SymeBex.Decklink.Extensions
             IDeckLinkStatus deviceStatus = device as IDeckLinkStatus;
             deviceStatus.GetInt(_BMDDeckLinkStatusID.bmdDeckLinkStatusDetectedVideoInputMode, out long iMode);
 
-            // A mode missing from this table throws KeyNotFoundException, which is not caught
-            // here.
-            return FourCCNameMapping[(_BMDDisplayMode)iMode];
+            // A mode missing from this table gives an empty string.
+            return FourCCNameMapping.TryGetValue((_BMDDisplayMode)iMode, out string format) ? format : string.Empty;
         }
 
         public static bool IsVideoDetected(this IDeckLink device)
