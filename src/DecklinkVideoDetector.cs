@@ -124,9 +124,9 @@ namespace SymeBex.Decklink
                 if (device.IsVideoDetected())
                 {
                     string format = device.GetFormat();
-                    DecklinkDevice setInput = Inputs.FirstOrDefault(d => d.Name == deviceName);
+                    DecklinkDevice existingInput = Inputs.FirstOrDefault(d => d.Name == deviceName);
 
-                    if (setInput == null)
+                    if (existingInput == null)
                     {
                         DecklinkDevice newDecklink = new(deviceName, format, true);
                         lock (Inputs)
@@ -142,10 +142,10 @@ namespace SymeBex.Decklink
                     }
 
                     // Determine if the video format has changed
-                    if (setInput.VideoMode != format)
+                    if (existingInput.VideoMode != format)
                     {
-                        setInput.VideoMode = format;
-                        FormatChanged?.Invoke(this, setInput);
+                        existingInput.VideoMode = format;
+                        FormatChanged?.Invoke(this, existingInput);
                     }
 
                     continue;
