@@ -89,10 +89,10 @@ namespace SymeBex.Decklink.Extensions
             // The "as" cast yields null for a card without IDeckLinkStatus, and the next call then
             // throws NullReferenceException.
             IDeckLinkStatus deviceStatus = device as IDeckLinkStatus;
-            deviceStatus.GetInt(_BMDDeckLinkStatusID.bmdDeckLinkStatusDetectedVideoInputMode, out long iMode);
+            deviceStatus.GetInt(_BMDDeckLinkStatusID.bmdDeckLinkStatusDetectedVideoInputMode, out long detectedMode);
 
             // A mode missing from this table gives an empty string.
-            return FourCCNameMapping.TryGetValue((_BMDDisplayMode)iMode, out string format) ? format : string.Empty;
+            return FourCCNameMapping.TryGetValue((_BMDDisplayMode)detectedMode, out string format) ? format : string.Empty;
         }
 
         public static bool IsVideoDetected(this IDeckLink device)
